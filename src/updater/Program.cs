@@ -51,32 +51,32 @@ internal sealed class Options
 
     public static Options Parse(string[] args)
     {
-        Options o = new Options();
+        Options options = new Options();
         for (int i = 0; i < args.Length - 1; i++)
         {
             switch (args[i])
             {
-                case "--from": o.From = args[++i]; break;
-                case "--to": o.To = args[++i]; break;
-                case "--wait": int.TryParse(args[++i], out o.WaitPid); break;
-                case "--version": o.Version = args[++i]; break;
-                case "--health": o.Health = args[++i]; break;
+                case "--from": options.From = args[++i]; break;
+                case "--to": options.To = args[++i]; break;
+                case "--wait": int.TryParse(args[++i], out options.WaitPid); break;
+                case "--version": options.Version = args[++i]; break;
+                case "--health": options.Health = args[++i]; break;
             }
         }
-        if (!Directory.Exists(o.From) || !Directory.Exists(o.To)) return null;
-        return o;
+        if (!Directory.Exists(options.From) || !Directory.Exists(options.To)) return null;
+        return options;
     }
 }
 
 internal sealed class UpdaterForm : Form
 {
-    private readonly Options _o;
+    private readonly Options _options;
     private readonly Label _status;
     private readonly ProgressBar _bar;
 
-    public UpdaterForm(Options o)
+    public UpdaterForm(Options options)
     {
-        _o = o;
+        _options = options;
         Text = "Renteza Launcher — обновление";
         ClientSize = new Size(460, 132);
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -88,7 +88,7 @@ internal sealed class UpdaterForm : Form
         Font = new Font("Segoe UI", 9f);
 
         Label title = new Label();
-        title.Text = string.IsNullOrEmpty(o.Version) ? "Обновление лаунчера" : "Обновление до " + o.Version;
+        title.Text = string.IsNullOrEmpty(options.Version) ? "Обновление лаунчера" : "Обновление до " + options.Version;
         title.Font = new Font("Segoe UI", 11f, FontStyle.Bold);
         title.ForeColor = Color.FromArgb(238, 241, 240);
         title.AutoSize = true;
@@ -122,7 +122,7 @@ internal sealed class UpdaterForm : Form
 
     private void Work()
     {
-        string target = Path.Combine(_o.To, "resources", "app");
+        string target = Path.Combine(_options.To, "resources", "app");
         string backup = "";
         try
         {
@@ -130,7 +130,7 @@ internal sealed class UpdaterForm : Form
             UpdaterLog.Write("launcher exited, replacing " + target);
 
             SetStatus("Распаковка файлов…");
-            backup = ReplaceDirectory(_o.From, target);
+            backup = ReplaceDirectory(_options.From, target);
             UpdaterLog.Write("files replaced");
 
             SetStatus("Проверка запуска…");
@@ -171,10 +171,10 @@ internal sealed class UpdaterForm : Form
 
     private void WaitForLauncher()
     {
-        if (_o.WaitPid <= 0) return;
+        if (_options.WaitPid <= 0) return;
         try
         {
-            Process p = Process.GetProcessById(_o.WaitPid);
+            Process p = Process.GetProcessById(_options.WaitPid);
             SetStatus("Ожидание закрытия лаунчера…");
             if (!p.WaitForExit(60000))
             {
@@ -262,7 +262,7 @@ internal sealed class UpdaterForm : Form
 
     private bool LaunchAndVerify()
     {
-        string marker = _o.Health;
+        string marker = _options.Health;
         if (!string.IsNullOrEmpty(marker))
         {
             try { File.Delete(marker); } catch { }
@@ -299,14 +299,14 @@ internal sealed class UpdaterForm : Form
 
     private Process LaunchLauncher()
     {
-        string exe = Path.Combine(_o.To, "RentezaLauncher.exe");
+        string exe = Path.Combine(_options.To, "RentezaLauncher.exe");
         if (!File.Exists(exe)) { UpdaterLog.Write("launcher exe not found: " + exe); return null; }
         SetStatus("Запуск лаунчера…");
         UpdaterLog.Write("starting " + exe);
         try
         {
             ProcessStartInfo psi = new ProcessStartInfo(exe);
-            psi.WorkingDirectory = _o.To;
+            psi.WorkingDirectory = _options.To;
             psi.UseShellExecute = true;
             return Process.Start(psi);
         }

@@ -6,12 +6,12 @@ using System.Windows.Forms;
 using System.Diagnostics;
 
 internal sealed class UpdaterForm : Form {
-  private readonly Options _o;
+  private readonly Options _options;
   private readonly Label _status;
   private readonly ProgressBar _bar;
 
-  public UpdaterForm(Options o) {
-    _o = o;
+  public UpdaterForm(Options options) {
+    _options = options;
     Text = "Renteza Launcher — обновление";
     ClientSize = new Size(460, 132);
     FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -23,7 +23,7 @@ internal sealed class UpdaterForm : Form {
     Font = new Font("Segoe UI", 9);
 
     var title = new Label {
-      Text = string.IsNullOrEmpty(o.Version) ? "Обновление лаунчера" : "Обновление до " + o.Version,
+      Text = string.IsNullOrEmpty(options.Version) ? "Обновление лаунчера" : "Обновление до " + options.Version,
       Font = new Font("Segoe UI", 11, FontStyle.Bold),
       ForeColor = Color.FromArgb(238, 241, 240),
       AutoSize = true,
@@ -60,18 +60,18 @@ internal sealed class UpdaterForm : Form {
     try {
       WaitForLauncher();
 
-      var target = Path.Combine(_o.To, "resources", "app");
+      var target = Path.Combine(_options.To, "resources", "app");
       UpdaterLog.Write("launcher exited, replacing " + target);
       SetStatus("Распаковка файлов…");
-      ReplaceDirectory(_o.From, target);
+      ReplaceDirectory(_options.From, target);
       UpdaterLog.Write("files replaced");
 
       SetStatus("Запуск лаунчера…");
-      var exe = Path.Combine(_o.To, "RentezaLauncher.exe");
+      var exe = Path.Combine(_options.To, "RentezaLauncher.exe");
       if (File.Exists(exe)) {
         UpdaterLog.Write("starting " + exe);
         Process.Start(new ProcessStartInfo(exe) {
-          WorkingDirectory = _o.To,
+          WorkingDirectory = _options.To,
           UseShellExecute = true
         });
       } else {
@@ -93,11 +93,11 @@ internal sealed class UpdaterForm : Form {
   }
 
   private void WaitForLauncher() {
-    if (_o.WaitPid <= 0) {
+    if (_options.WaitPid <= 0) {
       return;
     }
     try {
-      var process = Process.GetProcessById(_o.WaitPid);
+      var process = Process.GetProcessById(_options.WaitPid);
       SetStatus("Ожидание закрытия лаунчера…");
       if (!process.WaitForExit(60000)) {
         SetStatus("Закрываем лаунчер…");
